@@ -2,6 +2,7 @@
 // all tests (Harmony patches are process-wide), with everything written to standard output captured.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -9,6 +10,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -32,6 +34,10 @@ namespace RenneTo.Tests
             File.WriteAllText(ConfigFile, "[Enforcer]\nKineticDurationMultiplier = 2\n");
             NetworkServer.active = true;
             GameAssets.table[ExecuteEffectKey] = PurpleEffect();
+            var items = new[] { "PageDie", "PageDieConsumed", "PageDieCooldown", "PageOther", "Syringe" }
+                .Select(n => new ItemDef { name = n }).Concat(new[] { RoR2Content.Items.AdaptiveArmor, RoR2Content.Items.BoostHp }).ToArray();
+            ItemCatalog.SetItemDefs(items);
+            PickupCatalog.SetEntries(items.Select(i => new PickupDef { itemIndex = i.itemIndex }).ToArray());
             Chainloader.LoadPlugin(typeof(RiskOfOptions.RiskOfOptionsPlugin));
             Chainloader.LoadPlugin(typeof(Plugin));
         }
@@ -54,6 +60,25 @@ namespace RenneTo.Tests
             var main = system.main;
             main.startColor = new ParticleSystem.MinMaxGradient(color);
             return system;
+        }
+
+        public static PickupIndex Pickup(string itemName) => PickupCatalog.FindPickupIndex(ItemCatalog.FindItemIndex(itemName));
+
+        /// <summary>A body with its master and the master's inventory.</summary>
+        public static CharacterBody Body(string name, Vector3 position, bool player = false)
+        {
+            var master = new GameObject(name + "Master");
+            master.AddComponent<Inventory>();
+            var body = new GameObject(name).AddComponent<CharacterBody>();
+            body.transform.position = position;
+            body.isPlayerControlled = player;
+            body.master = master.AddComponent<CharacterMaster>();
+            return body;
+        }
+
+        public static void Destroy(params Component[] components)
+        {
+            foreach (var c in components) { if (c is CharacterBody b && b.master) Object.Destroy(b.master.gameObject); Object.Destroy(c.gameObject); }
         }
 
         public static GameObject Child(GameObject parent, string name)
