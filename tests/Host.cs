@@ -81,6 +81,14 @@ namespace RenneTo.Tests
             foreach (var c in components) { if (c is CharacterBody b && b.master) Object.Destroy(b.master.gameObject); Object.Destroy(c.gameObject); }
         }
 
+        /// <summary>The live objects of a type that the action created.</summary>
+        public static T[] Created<T>(Action action) where T : Object
+        {
+            var before = Object.FindObjectsOfType<T>();
+            action();
+            return Object.FindObjectsOfType<T>().Except(before).ToArray();
+        }
+
         public static GameObject Child(GameObject parent, string name)
         {
             var child = new GameObject(name);
