@@ -38,6 +38,10 @@ namespace RenneTo.Tests
                 .Select(n => new ItemDef { name = n }).Concat(new[] { RoR2Content.Items.AdaptiveArmor, RoR2Content.Items.BoostHp }).ToArray();
             ItemCatalog.SetItemDefs(items);
             PickupCatalog.SetEntries(items.Select(i => new PickupDef { itemIndex = i.itemIndex }).ToArray());
+            var depths = Scene("dampcavesimple", 4);
+            SceneDef caverns = Scene("fungal", 3, depths), wall = Scene("frozenwall", 3, depths);
+            var lake = Scene("goolake", 2, caverns, wall);
+            SceneCatalog.SetSceneDefs(new[] { Scene("golemplains", 1, lake), lake, caverns, wall, depths });
             Chainloader.LoadPlugin(typeof(RiskOfOptions.RiskOfOptionsPlugin));
             Chainloader.LoadPlugin(typeof(Plugin));
         }
@@ -61,6 +65,12 @@ namespace RenneTo.Tests
             main.startColor = new ParticleSystem.MinMaxGradient(color);
             return system;
         }
+
+        static SceneDef Scene(string name, int stageOrder, params SceneDef[] destinations) => new SceneDef
+        {
+            cachedName = name, nameToken = name.ToUpperInvariant() + "_NAME", stageOrder = stageOrder,
+            destinationsGroup = new SceneCollection { sceneEntries = destinations.Select(d => new SceneCollection.SceneEntry { sceneDef = d, weight = 1f }).ToArray() }
+        };
 
         public static PickupIndex Pickup(string itemName) => PickupCatalog.FindPickupIndex(ItemCatalog.FindItemIndex(itemName));
 
