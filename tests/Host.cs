@@ -56,6 +56,7 @@ namespace RenneTo.Tests
             flash.AddComponent<Light>().color = Purple;
             var numbers = Child(root, "FakeDamageNumbers");
             StartColor(numbers.AddComponent<ParticleSystem>(), Purple);
+            numbers.AddComponent<ParticleSystemRenderer>().sharedMaterials = new[] { RampMaterial("matNumbers", Purple) };
             return root;
         }
 
