@@ -256,7 +256,6 @@ namespace RoR2
     public class DirectorCard
     {
         public SpawnCard spawnCard;
-        public int selectionWeight = 1;
         public int cost => spawnCard.directorCreditCost;
         public SpawnCard GetSpawnCard() => spawnCard;
     }

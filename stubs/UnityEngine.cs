@@ -98,10 +98,7 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {
@@ -116,7 +113,6 @@ namespace UnityEngine
             transform = new Transform();
             transform.Attach(this);
         }
-        public GameObject() : this("New Game Object") { }
 
         public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 
@@ -252,8 +248,6 @@ namespace UnityEngine
         /// <summary>Advances time by the given seconds and runs Start, FixedUpdate and Update on live behaviours.</summary>
         public static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             foreach (var mb in Object.FindObjectsOfType<MonoBehaviour>())
                 if (mb && mb.enabled && mb.gameObject.activeInHierarchy) mb.Tick();
@@ -262,9 +256,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Debug
@@ -504,10 +496,8 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer
     {
-        List<ParticleSystemVertexStream> streams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
+        readonly List<ParticleSystemVertexStream> streams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
         public void GetActiveVertexStreams(List<ParticleSystemVertexStream> streams) { streams.Clear(); streams.AddRange(this.streams); }
-        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) { this.streams = new List<ParticleSystemVertexStream>(streams); }
-        internal override void OnCloned() { streams = new List<ParticleSystemVertexStream>(streams); }
     }
 
     public class Light : Behaviour
@@ -619,7 +609,6 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => s.rate; set => s.rate = value; }
             public int burstCount => s.bursts.Count;
             public Burst GetBurst(int index) => s.bursts[index];
-            public void SetBurst(int index, Burst burst) { while (s.bursts.Count <= index) s.bursts.Add(default); s.bursts[index] = burst; }
         }
 
         public struct CustomDataModule
