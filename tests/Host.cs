@@ -16,7 +16,7 @@ using Object = UnityEngine.Object;
 
 namespace RenneTo.Tests
 {
-    public class Host
+    public class Host : IDisposable
     {
         public const string ExecuteEffectKey = "RoR2/DLC4/LilReaper/AcoLilReapExecuteEffect.prefab";
         public static readonly StringBuilder Output = new StringBuilder();
@@ -45,6 +45,8 @@ namespace RenneTo.Tests
             Chainloader.LoadPlugin(typeof(RiskOfOptions.RiskOfOptionsPlugin));
             Chainloader.LoadPlugin(typeof(Plugin));
         }
+
+        public void Dispose() => Directory.Delete(ConfigDir, true);
 
         /// <summary>A purple effect: a particle system drawing with a purple ramp, a light and the damage numbers.</summary>
         public static GameObject PurpleEffect()
