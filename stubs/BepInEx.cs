@@ -120,7 +120,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         protected ConfigEntryBase(ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = description;
@@ -131,7 +131,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         public T Value { get; set; }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(definition, typeof(T), defaultValue, description) { Value = defaultValue; }
     }

@@ -455,23 +455,19 @@ namespace RoR2
         public struct CreatePickupInfo
         {
             public UniquePickup pickup;
-            public Vector3 position;
         }
     }
 
     public class PickupDropletController : MonoBehaviour
     {
         public GenericPickupController.CreatePickupInfo createPickupInfo;
-        public Vector3 velocity;
 
         /// <summary>Creates a droplet at the position that carries the pickup.</summary>
         public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)
         {
             var droplet = new GameObject("PickupDroplet").AddComponent<PickupDropletController>();
             droplet.transform.position = position;
-            pickupInfo.position = position;
             droplet.createPickupInfo = pickupInfo;
-            droplet.velocity = velocity;
         }
     }
 

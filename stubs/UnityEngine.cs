@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value; }
         public int GetInstanceID() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         static bool Alive(Object o) => !(o is null) && !o.destroyed;
         public static implicit operator bool(Object o) => Alive(o);
@@ -60,7 +59,6 @@ namespace UnityEngine
         }
 
         public static GameObject Instantiate(GameObject original, Transform parent) => Instantiate(original, Vector3.zero, Quaternion.identity, parent);
-        public static GameObject Instantiate(GameObject original) => Instantiate(original, null);
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent = null)
         {
             var copy = Clone(original, parent);
@@ -144,7 +142,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => transform.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public bool TryGetComponent<T>(out T component) => transform.TryGetComponent(out component);
     }
 
     public class Component : Object
@@ -530,7 +527,6 @@ namespace UnityEngine
             public float constantMin, constantMax, curveMultiplier;
             public float constant { get => constantMax; set => constantMax = value; }
             public MinMaxCurve(float constant) : this() { constantMax = constant; curveMultiplier = 1f; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
         }
 
         public struct Burst
@@ -554,16 +550,12 @@ namespace UnityEngine
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public bool colorOverLifetimeEnabled, trailsEnabled, customDataEnabled, emissionEnabled = true;
             public List<Burst> bursts = new List<Burst>();
-            public Dictionary<ParticleSystemCustomData, ParticleSystemCustomDataMode> customModes = new Dictionary<ParticleSystemCustomData, ParticleSystemCustomDataMode>();
             public Dictionary<ParticleSystemCustomData, MinMaxCurve[]> vectors = new Dictionary<ParticleSystemCustomData, MinMaxCurve[]>();
-            public Dictionary<ParticleSystemCustomData, MinMaxGradient> customColors = new Dictionary<ParticleSystemCustomData, MinMaxGradient>();
             public Settings Copy()
             {
                 var s = (Settings)MemberwiseClone();
                 s.bursts = new List<Burst>(bursts);
-                s.customModes = new Dictionary<ParticleSystemCustomData, ParticleSystemCustomDataMode>(customModes);
                 s.vectors = vectors.ToDictionary(kv => kv.Key, kv => (MinMaxCurve[])kv.Value.Clone());
-                s.customColors = new Dictionary<ParticleSystemCustomData, MinMaxGradient>(customColors);
                 return s;
             }
         }
@@ -616,8 +608,8 @@ namespace UnityEngine
             readonly Settings s;
             internal CustomDataModule(Settings s) { this.s = s; }
             public bool enabled { get => s.customDataEnabled; set => s.customDataEnabled = value; }
-            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => s.customModes.TryGetValue(stream, out var m) ? m : ParticleSystemCustomDataMode.Disabled;
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) { s.customModes[stream] = mode; }
+            /// <summary>A stream holding vector components is in Vector mode; colour data is never written here.</summary>
+            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => s.vectors.ContainsKey(stream) ? ParticleSystemCustomDataMode.Vector : ParticleSystemCustomDataMode.Disabled;
             public int GetVectorComponentCount(ParticleSystemCustomData stream) => s.vectors.TryGetValue(stream, out var v) ? v.Length : 0;
             public MinMaxCurve GetVector(ParticleSystemCustomData stream, int component) => s.vectors.TryGetValue(stream, out var v) && component < v.Length ? v[component] : default;
             public void SetVector(ParticleSystemCustomData stream, int component, MinMaxCurve curve)
@@ -625,8 +617,7 @@ namespace UnityEngine
                 if (!s.vectors.TryGetValue(stream, out var v) || v.Length <= component) { var grown = new MinMaxCurve[component + 1]; v?.CopyTo(grown, 0); s.vectors[stream] = v = grown; }
                 v[component] = curve;
             }
-            public MinMaxGradient GetColor(ParticleSystemCustomData stream) => s.customColors.TryGetValue(stream, out var c) ? c : default;
-            public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) { s.customColors[stream] = gradient; }
+            public MinMaxGradient GetColor(ParticleSystemCustomData stream) => default;
         }
 
         public MainModule main => new MainModule(settings);
