@@ -84,6 +84,8 @@ namespace RenneTo
         /// already shifted colour again.
         /// </summary>
         static readonly HashSet<Material> reaperDone = new HashSet<Material>();
+        // The same for particle start colours, which are also edited in place.
+        static readonly HashSet<ParticleSystem> reaperPsDone = new HashSet<ParticleSystem>();
 
         static readonly Dictionary<Material, Material> matCache = new Dictionary<Material, Material>();
 
@@ -227,7 +229,7 @@ namespace RenneTo
                     if (match)
                     {
                         ParticleSystem ps = r.GetComponent<ParticleSystem>();
-                        if (ps)
+                        if (ps && reaperPsDone.Add(ps))
                         {
                             var main = ps.main;
                             ParticleSystem.MinMaxGradient sc = main.startColor;

@@ -51,13 +51,14 @@ namespace RenneTo.Tests
             void StageStart() { var stage = new GameObject("Stage").AddComponent<Stage>(); EngineLoop.Frame(0.02f); Host.Destroy(stage); }
 
             StageStart();
-            Color tint = reaper.GetColor("_TintColor");
+            Color tint = reaper.GetColor("_TintColor"), start = Start(slash.transform);
             Assert.InRange(Hue(reaper), 0.28f, 0.34f);
             Assert.InRange(Hue(tint), 0.28f, 0.34f);
-            Assert.InRange(Hue(Start(slash.transform)), 0.28f, 0.34f);
+            Assert.InRange(Hue(start), 0.28f, 0.34f);
             Assert.Equal(Host.Purple, other.GetColor("_TintColor"));
             StageStart();
             Assert.Equal(tint, reaper.GetColor("_TintColor"));
+            Assert.Equal(start, Start(slash.transform));
             Object.Destroy(slash);
         }
 
