@@ -161,9 +161,9 @@ namespace RenneTo
             {
                 // Each method is looked up by name and patched only if found, so a missing method
                 // skips its hook instead of failing the whole plugin load.
-                foreach (string mn in new[] { "InitConVars", "Awake" })
+                foreach (string methodName in new[] { "InitConVars", "Awake" })
                 {
-                    MethodInfo m = AccessTools.Method(typeof(RoR2.Console), mn);
+                    MethodInfo m = AccessTools.Method(typeof(RoR2.Console), methodName);
                     if (m != null)
                     {
                         // This uses a Harmony instance with its own ID, separate from the main
@@ -256,29 +256,29 @@ namespace RenneTo
                 // outer catch logs a warning.
                 Type ccType = typeof(RoR2.Console).GetNestedType("ConCommand", FB);
                 Type ccDelType = typeof(RoR2.Console).GetNestedType("ConCommandDelegate", FB);
-                object cc = Activator.CreateInstance(ccType);
-                ccType.GetField("flags", FB)?.SetValue(cc, ConVarFlags.None);
-                ccType.GetField("helpText", FB)?.SetValue(cc, "taco_dump <key>: dump a prefab to the BepInEx log.");
+                object dumpCommand = Activator.CreateInstance(ccType);
+                ccType.GetField("flags", FB)?.SetValue(dumpCommand, ConVarFlags.None);
+                ccType.GetField("helpText", FB)?.SetValue(dumpCommand, "taco_dump <key>: dump a prefab to the BepInEx log.");
                 // GetMethod with no binding flags finds only public methods, so every console
                 // handler bound here must stay public static and match the delegate's signature.
                 Delegate d = Delegate.CreateDelegate(ccDelType, typeof(Plugin).GetMethod(nameof(CCTacoDump)));
                 // The action field is set without a null check on purpose. A command with no
                 // action is useless, so a missing field should throw into the catch instead of
                 // registering an empty command.
-                ccType.GetField("action", FB).SetValue(cc, d);
-                catalog["taco_dump"] = cc;
+                ccType.GetField("action", FB).SetValue(dumpCommand, d);
+                catalog["taco_dump"] = dumpCommand;
 
-                object cc2 = Activator.CreateInstance(ccType);
-                ccType.GetField("flags", FB)?.SetValue(cc2, ConVarFlags.None);
-                ccType.GetField("helpText", FB)?.SetValue(cc2, "taco_dump_state <EntityStates type>");
-                ccType.GetField("action", FB).SetValue(cc2, Delegate.CreateDelegate(ccDelType, typeof(Plugin).GetMethod(nameof(CCTacoDumpState))));
-                catalog["taco_dump_state"] = cc2;
+                object dumpStateCommand = Activator.CreateInstance(ccType);
+                ccType.GetField("flags", FB)?.SetValue(dumpStateCommand, ConVarFlags.None);
+                ccType.GetField("helpText", FB)?.SetValue(dumpStateCommand, "taco_dump_state <EntityStates type>");
+                ccType.GetField("action", FB).SetValue(dumpStateCommand, Delegate.CreateDelegate(ccDelType, typeof(Plugin).GetMethod(nameof(CCTacoDumpState))));
+                catalog["taco_dump_state"] = dumpStateCommand;
 
-                object cc3 = Activator.CreateInstance(ccType);
-                ccType.GetField("flags", FB)?.SetValue(cc3, ConVarFlags.None);
-                ccType.GetField("helpText", FB)?.SetValue(cc3, "taco_purple_watch 1/0");
-                ccType.GetField("action", FB).SetValue(cc3, Delegate.CreateDelegate(ccDelType, typeof(Plugin).GetMethod(nameof(CCPurpleWatch))));
-                catalog["taco_purple_watch"] = cc3;
+                object purpleWatchCommand = Activator.CreateInstance(ccType);
+                ccType.GetField("flags", FB)?.SetValue(purpleWatchCommand, ConVarFlags.None);
+                ccType.GetField("helpText", FB)?.SetValue(purpleWatchCommand, "taco_purple_watch 1/0");
+                ccType.GetField("action", FB).SetValue(purpleWatchCommand, Delegate.CreateDelegate(ccDelType, typeof(Plugin).GetMethod(nameof(CCPurpleWatch))));
+                catalog["taco_purple_watch"] = purpleWatchCommand;
                 Log.LogInfo("[dump] registered taco_dump");
             }
             catch (Exception e) { Log.LogWarning("[dump] register failed: " + e); }
@@ -348,11 +348,11 @@ namespace RenneTo
         {
             try
             {
-                int m = 1;
-                // With no argument the mode stays 1. If parsing fails, TryParse sets m to 0, so
+                int mode = 1;
+                // With no argument the mode stays 1. If parsing fails, TryParse sets mode to 0, so
                 // bad text turns the watch off rather than leaving it as it was.
-                if (args.Count >= 1) int.TryParse(args.GetArgString(0), out m);
-                TacoWatcher.SetMode(m);
+                if (args.Count >= 1) int.TryParse(args.GetArgString(0), out mode);
+                TacoWatcher.SetMode(mode);
             }
             catch (Exception e) { Log.LogError("[purple] command failed: " + e); }
         }
@@ -542,12 +542,12 @@ namespace RenneTo
 
                         foreach (string propName in mat.GetTexturePropertyNames())
                         {
-                            Texture t3 = mat.GetTexture(propName);
-                            if (!t3) continue;
-                            Texture2D t2 = t3 as Texture2D;
+                            Texture tex = mat.GetTexture(propName);
+                            if (!tex) continue;
+                            Texture2D tex2D = tex as Texture2D;
                             // Readability and format are reported only for Texture2D, because
                             // other texture types don't expose them.
-                            sb.AppendLine(indent + "            tex " + propName + " = " + t3.name + " " + t3.width + "x" + t3.height + (t2 ? (" readable=" + t2.isReadable + " fmt=" + t2.format) : ""));
+                            sb.AppendLine(indent + "            tex " + propName + " = " + tex.name + " " + tex.width + "x" + tex.height + (tex2D ? (" readable=" + tex2D.isReadable + " fmt=" + tex2D.format) : ""));
                         }
 
                         if (mat.shader)
