@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 namespace RenneTo
 {
     // ---------------------------------------------------------------
-    // Greed goals: 1.4x required gold and 1.2x shrine credits. Reroll every
+    // Greed: scales the required gold and the shrine credits. Rerolls every
     // shrine with the boosted credit.
     // ---------------------------------------------------------------
 
@@ -19,7 +19,7 @@ namespace RenneTo
     static class Patch_Greed_OnEnter
     {
         internal static bool GreedActive;
-        // 1.4x gold must be set BEFORE the original OnEnter, which reads it to size the requirement.
+        // The gold scaling must be set BEFORE the original OnEnter, which reads it to size the requirement.
         static void Prefix(RoR2.Quests.TrialQuests.TrialQuestSadismMoney __instance)
         {
             // Set before the server check, so clients also see greed as active and scale
@@ -99,7 +99,6 @@ namespace RenneTo
             busy = true;
             try
             {
-                var result = __result;
                 // Random.value lies in [0, 1], so a GreedShrineBigChance of 0.15 keeps the
                 // original card on about 15% of picks and re-rolls the rest.
                 if (UnityEngine.Random.value >= Plugin.GreedShrineBigChance.Value)
@@ -113,11 +112,10 @@ namespace RenneTo
                             __instance.maximumNumberToSpawnBeforeSkipping, Plugin.GreedShrineSmallMinCount.Value });
                         var weighted = list as WeightedSelection<RoR2.DirectorCard>;
                         // An empty or missing list keeps the original card.
-                        if (weighted != null && weighted.Count > 0) result = weighted.Evaluate(UnityEngine.Random.value);
+                        if (weighted != null && weighted.Count > 0) __result = weighted.Evaluate(UnityEngine.Random.value);
                     }
                     catch (Exception e) { Plugin.Log.LogWarning("[greed] small pick failed: " + e.Message); }
                 }
-                __result = result;
             }
             finally { busy = false; }
         }
@@ -128,8 +126,7 @@ namespace RenneTo
     {
         internal static int completedTrials;
         // Masters whose page has already been replaced.
-        internal static readonly System.Collections.Generic.HashSet<string> forced =
-            new System.Collections.Generic.HashSet<string>();
+        internal static readonly HashSet<string> forced = new HashSet<string>();
 
         /// <summary>
         /// Both the count and the replaced set are per run; without this reset the pages from one
@@ -275,7 +272,7 @@ namespace RenneTo
             if (!Plugin.CorpseLilyIgnoreEclipseShrink.Value) return;
             var run = RoR2.Run.instance;
             // Relies on the Eclipse difficulties being ordered upward from Eclipse2 in the enum.
-            if (!run || (int)run.selectedDifficulty < (int)RoR2.DifficultyIndex.Eclipse2) return;
+            if (!run || run.selectedDifficulty < RoR2.DifficultyIndex.Eclipse2) return;
             var holdout = Traverse.Create(__instance).Field("_holdoutZoneController")
                 .GetValue<RoR2.HoldoutZoneController>();
             // Zones that ignore radius modifiers never shrank, so doubling them would make them
@@ -443,14 +440,13 @@ namespace RenneTo
                     position = center + offset, rotation = Quaternion.identity
                 };
                 var request = new RoR2.DirectorSpawnRequest(card, placement, RoR2.Run.instance.runRNG);
-                request.onSpawnedServer = (Action<RoR2.SpawnCard.SpawnResult>)Delegate.Combine(request.onSpawnedServer,
-                    new Action<RoR2.SpawnCard.SpawnResult>(result => {
-                        if (!result.success || !result.spawnedInstance) return;
-                        var purchase = result.spawnedInstance.GetComponent<RoR2.PurchaseInteraction>();
-                        // The cost is set after each spawn, so it replaces the spawn card's
-                        // default price on every chest.
-                        if (purchase) purchase.Networkcost = cost;
-                    }));
+                request.onSpawnedServer += result => {
+                    if (!result.success || !result.spawnedInstance) return;
+                    var purchase = result.spawnedInstance.GetComponent<RoR2.PurchaseInteraction>();
+                    // The cost is set after each spawn, so it replaces the spawn card's
+                    // default price on every chest.
+                    if (purchase) purchase.Networkcost = cost;
+                };
                 if (RoR2.DirectorCore.instance.TrySpawnObject(request)) spawned++;
             }
             Plugin.Log.LogInfo("[basilica] spawned " + spawned + " chest(s) at " + center);
