@@ -154,7 +154,6 @@ namespace RenneTo
             Color.RGBToHSV(new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b)),
                 out float h, out float s, out float v);
             Color o;
-            float mx;
             if (s >= 0.12f)
             {
                 float d = (((h - 0.72f + 1.5f) % 1f) - 0.5f);
@@ -170,7 +169,7 @@ namespace RenneTo
             {
                 return c;
             }
-            mx = Mathf.Max(c.r, Mathf.Max(c.g, c.b));   // HDR-aware handling, capped at 1.2
+            float mx = Mathf.Max(c.r, Mathf.Max(c.g, c.b));   // HDR-aware handling, capped at 1.2
             // HDR is boosted by at most 1.2 times, so an input peaking at 4 only brightens by 1.2.
             if (mx > 1f) { o *= Mathf.Min(mx, 1.2f); }
             o.a = c.a;
@@ -208,8 +207,8 @@ namespace RenneTo
                 {
                     if (!m || reaperDone.Contains(m) || !IsReaperMaterialName(m.name)) { continue; }
                     if (!m.HasProperty("_RemapTex")) { continue; }
-                    Texture rt0 = m.GetTexture("_RemapTex");
-                    if (rt0) { m.SetTexture("_RemapTex", ShiftTexture(rt0, true)); }
+                    Texture remap = m.GetTexture("_RemapTex");
+                    if (remap) { m.SetTexture("_RemapTex", ShiftTexture(remap, true)); }
                     if (m.HasProperty("_TintColor")) { m.SetColor("_TintColor", ToYellowGreen(m.GetColor("_TintColor"))); }
                     reaperDone.Add(m);
                     mats++;
@@ -457,14 +456,14 @@ namespace RenneTo
             executeDone = true;
             try
             {
-                GameObject loader = Addressables.LoadAssetAsync<GameObject>(
+                GameObject effect = Addressables.LoadAssetAsync<GameObject>(
                     "RoR2/DLC4/LilReaper/AcoLilReapExecuteEffect.prefab").WaitForCompletion();
-                if (!loader) { Plugin.Log.LogWarning("[green] execute effect prefab not found."); return; }
+                if (!effect) { Plugin.Log.LogWarning("[green] execute effect prefab not found."); return; }
                 // The damage number child is skipped so those numbers keep their own colours.
-                RecolorHierarchy(loader, "FakeDamageNumbers");
+                RecolorHierarchy(effect, "FakeDamageNumbers");
                 // The check stops a second component from being added when the prefab is already
                 // set up.
-                if (!loader.GetComponent<TacoReaperNumbers>()) { loader.AddComponent<TacoReaperNumbers>(); }
+                if (!effect.GetComponent<TacoReaperNumbers>()) { effect.AddComponent<TacoReaperNumbers>(); }
                 Plugin.Log.LogInfo("[green] recolored the Reaper execute effect.");
             }
             catch (Exception e)

@@ -51,7 +51,7 @@ namespace RenneTo {
 
     private void Scan() {
       try {
-        int renderers = 0, playing = 0, ps = 0;
+        int renderers = 0, matched = 0, playingSystems = 0;
         foreach (var r in FindObjectsOfType<Renderer>()) {
           if (!r || !r.enabled || !r.gameObject.activeInHierarchy) continue;
           renderers++;
@@ -59,7 +59,7 @@ namespace RenneTo {
           // Stopped particle systems are skipped entirely, so they never count toward the matched
           // total.
           if (pcomp && !pcomp.isPlaying) continue;
-          if (pcomp) ps++;
+          if (pcomp) playingSystems++;
           bool hasPurple = false;
           string info = "";
           if (pcomp) {
@@ -79,8 +79,8 @@ namespace RenneTo {
               var particles = new ParticleSystem.Particle[Mathf.Min(pc, 16)];
               int got = pcomp.GetParticles(particles);
               for (int i = 0; i < got; i++) {
-                Color pc2 = particles[i].GetCurrentColor(pcomp);
-                if (GreenRecolor.IsPurple(pc2)) { hasPurple = true; info += "{liveParticle=" + Col(pc2) + "}"; break; }
+                Color liveColor = particles[i].GetCurrentColor(pcomp);
+                if (GreenRecolor.IsPurple(liveColor)) { hasPurple = true; info += "{liveParticle=" + Col(liveColor) + "}"; break; }
               }
             }
           }
@@ -117,7 +117,7 @@ namespace RenneTo {
           }
           // Mode 2 logs every renderer that reached this point; mode 1 only those flagged purple.
           if (mode == 1 && !hasPurple) continue;
-          playing++;
+          matched++;
           string entry = PathOf(r.transform) + " | " + r.GetType().Name + " | " + info;
           // Entries are logged once per distinct text, so a changed colour or material produces a
           // new line.
@@ -132,7 +132,7 @@ namespace RenneTo {
         if (Time.unscaledTime >= nextBeat) {
           nextBeat = Time.unscaledTime + 3f;
           Plugin.Log.LogInfo("[purple] heartbeat: renderers=" + renderers
-            + " playingParticleSystems=" + ps + " matched=" + playing + " unique=" + seen.Count);
+            + " playingParticleSystems=" + playingSystems + " matched=" + matched + " unique=" + seen.Count);
         }
       } catch (Exception e) {
         Plugin.Log.LogError("[purple] scan failed: " + e);
