@@ -44,7 +44,7 @@ namespace RenneTo
         private static void Prefix(KineticCharge2Activate __instance)
         {
             // The walk penalty lives on the base state, so it is written through the base type.
-            var vanilla = (ProtectAndServeBaseState)__instance;
+            ProtectAndServeBaseState baseState = __instance;
 
             try
             {
@@ -54,8 +54,8 @@ namespace RenneTo
                     // When the normal value cannot be read, the charge keeps its own penalty.
                     if (normalPenalty.HasValue)
                     {
-                        Plugin.Log.LogInfo("[kinetic] walk penalty " + vanilla.walkSpeedPenalty + " -> " + normalPenalty.Value);
-                        vanilla.walkSpeedPenalty = normalPenalty.Value;
+                        Plugin.Log.LogInfo("[kinetic] walk penalty " + baseState.walkSpeedPenalty + " -> " + normalPenalty.Value);
+                        baseState.walkSpeedPenalty = normalPenalty.Value;
                     }
                 }
 

@@ -54,8 +54,8 @@ namespace RenneTo
 
                 // Upper-casing first makes the match case-insensitive, so "Node" and "node" are
                 // both caught.
-                string U = token.ToUpperInvariant();
-                if (U.Contains("ACCESS") || U.Contains("CONNECTION") || U.Contains("NODE"))
+                string upper = token.ToUpperInvariant();
+                if (upper.Contains("ACCESS") || upper.Contains("CONNECTION") || upper.Contains("NODE"))
                 {
                     Plugin.Log.LogInfo("[caverns] hid chat: " + token);
                     // Returning false skips the original method, so the message is never sent or

@@ -177,27 +177,27 @@ namespace RenneTo {
       // for again.
       if (prepared || !Plugin.MoveDampCaverns.Value) return;
       try {
-        var dl = RoR2.SceneCatalog.FindSceneDef(Plugin.DampCavernsSceneName.Value);
-        if (dl == null) { Plugin.Log.LogWarning("[caverns] no scene named '" + Plugin.DampCavernsSceneName.Value + "'."); prepared = true; return; }
+        var scene = RoR2.SceneCatalog.FindSceneDef(Plugin.DampCavernsSceneName.Value);
+        if (scene == null) { Plugin.Log.LogWarning("[caverns] no scene named '" + Plugin.DampCavernsSceneName.Value + "'."); prepared = true; return; }
 
-        RoR2.SceneDef src = null;
+        RoR2.SceneDef donor = null;
         // The first stage-two scene with destinations becomes the donor, so the result depends on
         // catalog order.
         foreach (var sd in RoR2.SceneCatalog.allStageSceneDefs) {
-          if (sd != null && sd != dl && sd.stageOrder == 2 && sd.destinationsGroup != null && sd.hasAnyDestinations) { src = sd; break; }
+          if (sd != null && sd != scene && sd.stageOrder == 2 && sd.destinationsGroup != null && sd.hasAnyDestinations) { donor = sd; break; }
         }
-        if (src == null) { Plugin.Log.LogWarning("[caverns] could not find a stage 2 scene to copy destinations from."); prepared = true; return; }
+        if (donor == null) { Plugin.Log.LogWarning("[caverns] could not find a stage 2 scene to copy destinations from."); prepared = true; return; }
 
-        Plugin.Log.LogInfo("[caverns] " + dl.cachedName + " stageOrder " + dl.stageOrder + " -> 2, destinations copied from " + src.cachedName);
+        Plugin.Log.LogInfo("[caverns] " + scene.cachedName + " stageOrder " + scene.stageOrder + " -> 2, destinations copied from " + donor.cachedName);
         // Stage order and both destination groups are changed together so the moved scene leads
         // onward like any stage two.
-        dl.stageOrder = 2;
-        dl.destinationsGroup = src.destinationsGroup;
-        dl.loopedDestinationsGroup = src.loopedDestinationsGroup;
-        HarmonyLib.Traverse.Create(dl).Field("shouldUpdateSceneCollectionAfterLooping")
-          .SetValue(HarmonyLib.Traverse.Create(src).Field("shouldUpdateSceneCollectionAfterLooping").GetValue());
+        scene.stageOrder = 2;
+        scene.destinationsGroup = donor.destinationsGroup;
+        scene.loopedDestinationsGroup = donor.loopedDestinationsGroup;
+        HarmonyLib.Traverse.Create(scene).Field("shouldUpdateSceneCollectionAfterLooping")
+          .SetValue(HarmonyLib.Traverse.Create(donor).Field("shouldUpdateSceneCollectionAfterLooping").GetValue());
 
-        caverns = dl;
+        caverns = scene;
         prepared = true;
       } catch (Exception ex) {
         prepared = true;
