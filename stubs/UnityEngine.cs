@@ -569,18 +569,18 @@ namespace UnityEngine
             readonly Settings s;
             internal MainModule(Settings s) { this.s = s; }
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
-            public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
-            public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-            public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-            public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
-            public ParticleSystemScalingMode scalingMode { get => s.scalingMode; set => s.scalingMode = value; }
+            public MinMaxCurve startLifetime => s.startLifetime;
+            public MinMaxCurve startSize => s.startSize;
+            public MinMaxCurve startSpeed => s.startSpeed;
+            public int maxParticles => s.maxParticles;
+            public ParticleSystemScalingMode scalingMode => s.scalingMode;
         }
 
         public struct ColorOverLifetimeModule
         {
             readonly Settings s;
             internal ColorOverLifetimeModule(Settings s) { this.s = s; }
-            public bool enabled { get => s.colorOverLifetimeEnabled; set => s.colorOverLifetimeEnabled = value; }
+            public bool enabled => s.colorOverLifetimeEnabled;
             public MinMaxGradient color { get => s.colorOverLifetime; set => s.colorOverLifetime = value; }
         }
 
@@ -588,7 +588,7 @@ namespace UnityEngine
         {
             readonly Settings s;
             internal TrailModule(Settings s) { this.s = s; }
-            public bool enabled { get => s.trailsEnabled; set => s.trailsEnabled = value; }
+            public bool enabled => s.trailsEnabled;
             public MinMaxGradient colorOverLifetime { get => s.trailLifetime; set => s.trailLifetime = value; }
             public MinMaxGradient colorOverTrail { get => s.trailColor; set => s.trailColor = value; }
         }
@@ -597,8 +597,8 @@ namespace UnityEngine
         {
             readonly Settings s;
             internal EmissionModule(Settings s) { this.s = s; }
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => s.rate; set => s.rate = value; }
+            public bool enabled => s.emissionEnabled;
+            public MinMaxCurve rateOverTime => s.rate;
             public int burstCount => s.bursts.Count;
             public Burst GetBurst(int index) => s.bursts[index];
         }
@@ -607,7 +607,7 @@ namespace UnityEngine
         {
             readonly Settings s;
             internal CustomDataModule(Settings s) { this.s = s; }
-            public bool enabled { get => s.customDataEnabled; set => s.customDataEnabled = value; }
+            public bool enabled => s.customDataEnabled;
             /// <summary>A stream holding vector components is in Vector mode; colour data is never written here.</summary>
             public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => s.vectors.ContainsKey(stream) ? ParticleSystemCustomDataMode.Vector : ParticleSystemCustomDataMode.Disabled;
             public int GetVectorComponentCount(ParticleSystemCustomData stream) => s.vectors.TryGetValue(stream, out var v) ? v.Length : 0;
